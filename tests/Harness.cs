@@ -1,0 +1,101 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Reflection;
+using System.Threading;
+using Newtonsoft.Json.Linq;
+using UnityEngine;
+using UnityEngine.SceneManagement;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+// A fresh game per test: the player's scene table, the server stand-in in-process on a free port,
+// PlayerPrefs in a temp folder, frames in fixed steps.
+public static class Harness {
+	public static GameServer Server;
+	public static List<string> Output = new List<string>();
+	static int port;
+
+	public static void Fresh(string token = "token-alice", string account = "alice") {
+		if (Server == null) {
+			GameServer.Log = _ => { };
+			port = FreePort();
+			Server = new GameServer("127.0.0.1:" + port, Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "data.json"));
+			Server.Start();
+			Environment.SetEnvironmentVariable("GAME_SERVER_TAIWAN", "127.0.0.1:" + port);
+		}
+		Server.Data = JObject.Parse(File.ReadAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "data.json")));
+		Engine.Reset();
+		Output.Clear();
+		Engine.Print = line => { lock (Output) Output.Add(line); };
+		string dir = Path.Combine(Path.GetTempPath(), "game-test-" + Guid.NewGuid().ToString("N"));
+		Environment.SetEnvironmentVariable("GAME_DATA_DIR", dir);
+		foreach (string name in new[] { "isUpdated", "isFirstNewsLoad" }) {
+			typeof(MainPanel).GetField(name, BindingFlags.Static | BindingFlags.NonPublic).SetValue(null, false);
+		}
+		if (token != null) {
+			PlayerPrefs.SetString("access_token", token);
+			PlayerPrefs.SetString("account", account);
+		}
+		ScenePlayer.RegisterScenes();
+	}
+
+	static int FreePort() {
+		for (int p = 20000 + new System.Random().Next(20000); ; p += 2) {
+			try {
+				TcpListener a = new TcpListener(IPAddress.Loopback, p), b = new TcpListener(IPAddress.Loopback, p + 1);
+				a.Start(); b.Start(); a.Stop(); b.Stop();
+				return p;
+			} catch (SocketException) { }
+		}
+	}
+
+	// Runs player commands; a wait runs that many seconds of frames.
+	public static void Run(params string[] lines) {
+		foreach (string line in lines) {
+			Frames(ScenePlayer.Execute(line));
+		}
+	}
+
+	public static void Frames(float seconds) {
+		for (float t = 0; t < seconds; t += 0.05f) {
+			Engine.Step(0.05f);
+		}
+	}
+
+	// Steps frames (letting other threads answer) until the condition holds.
+	public static void Until(Func<bool> condition, float maxSeconds = 15) {
+		DateTime end = DateTime.Now.AddSeconds(maxSeconds);
+		while (!condition()) {
+			Assert.True(DateTime.Now < end, "timed out");
+			Engine.Step(0.05f);
+			Thread.Sleep(2);
+		}
+	}
+
+	public static GameObject Find(string path) {
+		return ScenePlayer.Resolve(path);
+	}
+
+	public static string Text(string path) {
+		return Find(path).GetComponent<UnityEngine.UI.Text>().text;
+	}
+
+	public static string Click(string path) {
+		string result = ScenePlayer.Click(path);
+		Assert.StartsWith("clicked", result);
+		Engine.Step(0.05f);
+		return result;
+	}
+
+	// Starts scene Main and answers the greeting and popup news.
+	public static void StartHome() {
+		SceneManager.LoadScene("Main");
+		Until(() => Output.Count(l => l == "clicked: MessagePanel/Button_OK") == 0 && Find("MessagePanel") != null && Text("MessagePanel/Text").Contains("你好"));
+		Click("MessagePanel/Button_OK");
+	}
+}
