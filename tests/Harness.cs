@@ -29,17 +29,25 @@ public static class Harness {
 			Environment.SetEnvironmentVariable("GAME_SERVER_TAIWAN", "127.0.0.1:" + port);
 		}
 		Server.Data = JObject.Parse(File.ReadAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "data.json")));
-		Engine.Reset();
-		Output.Clear();
-		Engine.Print = line => { lock (Output) Output.Add(line); };
-		string dir = Path.Combine(Path.GetTempPath(), "game-test-" + Guid.NewGuid().ToString("N"));
-		Environment.SetEnvironmentVariable("GAME_DATA_DIR", dir);
-		foreach (string name in new[] { "isUpdated", "isFirstNewsLoad" }) {
-			typeof(MainPanel).GetField(name, BindingFlags.Static | BindingFlags.NonPublic).SetValue(null, false);
-		}
+		GameServer.Log = line => { lock (ServerLog) ServerLog.Add(line); };
+		Environment.SetEnvironmentVariable("GAME_DATA_DIR", Path.Combine(Path.GetTempPath(), "game-test-" + Guid.NewGuid().ToString("N")));
+		Restart();
 		if (token != null) {
 			PlayerPrefs.SetString("access_token", token);
 			PlayerPrefs.SetString("account", account);
+		}
+	}
+
+	public static List<string> ServerLog = new List<string>();
+
+	// A new start of the program: the saved prefs and downloads stay.
+	public static void Restart() {
+		Engine.Reset();
+		Output.Clear();
+		lock (ServerLog) ServerLog.Clear();
+		Engine.Print = line => { lock (Output) Output.Add(line); };
+		foreach (string name in new[] { "isUpdated", "isFirstNewsLoad" }) {
+			typeof(MainPanel).GetField(name, BindingFlags.Static | BindingFlags.NonPublic).SetValue(null, false);
 		}
 		ScenePlayer.RegisterScenes();
 	}
@@ -92,10 +100,15 @@ public static class Harness {
 		return result;
 	}
 
-	// Starts scene Main and answers the greeting and popup news.
+	public static int Count(string root) {
+		return Engine.Roots.Count(r => r.name == root);
+	}
+
+	// Starts scene Main and answers the popup news and the greeting.
 	public static void StartHome() {
 		SceneManager.LoadScene("Main");
-		Until(() => Output.Count(l => l == "clicked: MessagePanel/Button_OK") == 0 && Find("MessagePanel") != null && Text("MessagePanel/Text").Contains("你好"));
+		Until(() => Count("MessagePanel") == 2);
+		Click("MessagePanel/Button_OK");
 		Click("MessagePanel/Button_OK");
 	}
 }
