@@ -99,7 +99,11 @@ public static class ScenePlayer {
 				return "refused: " + path;
 			}
 		}
-		button.onClick.Invoke();
+		try {
+			button.onClick.Invoke();
+		} catch (Exception e) {
+			return "clicked: " + path + "\nexception: " + e;
+		}
 		return "clicked: " + path;
 	}
 

@@ -366,7 +366,7 @@ public class MainPanel : MonoBehaviour
 
 		homePanel.transform.Find("Button_Rank").GetComponent<Button>().onClick.AddListener(() => {
 			audioManager.PlaySound(0);
-			SceneManager.LoadScene("Rank", LoadSceneMode.Single);
+			SceneManager.LoadScene("Rank", LoadSceneMode.Additive);
 		});
 
 		homePanel.transform.Find("Button_Help").GetComponent<Button>().onClick.AddListener(() =>

@@ -88,7 +88,7 @@ namespace UnityEngine
 		public static void Press(KeyCode key) { pressed.Add(key); }
 		public static bool GetKeyDown(KeyCode key) { return down.Contains(key); }
 
-		internal static void EndFrame()
+		internal static void BeginFrame()
 		{
 			down = pressed;
 			pressed = new HashSet<KeyCode>();
