@@ -50,6 +50,8 @@ public static class Harness {
 			typeof(MainPanel).GetField(name, BindingFlags.Static | BindingFlags.NonPublic).SetValue(null, false);
 		}
 		ScenePlayer.RegisterScenes();
+		// Answers that an earlier test left on their way to the main thread are dropped.
+		((List<UnityEngine.Events.UnityAction>)typeof(Loom).GetField("actions", BindingFlags.Static | BindingFlags.NonPublic).GetValue(null)).Clear();
 	}
 
 	static int FreePort() {
