@@ -97,8 +97,10 @@ public class GameTests {
 		Harness.Until(() => Harness.Find("Game_Bee") != null);
 		Harness.Frames(1.1f);
 		Assert.Equal("00:29", Harness.Text("Canvas_Game/Panel/timerText/timerText"));
-		Harness.Run("pause", "wait 5", "resume");
-		Assert.Equal("00:24", Harness.Text("Canvas_Game/Panel/timerText/timerText"));
+		// Whole seconds in the background come off; the timer shows the second before each tick's
+		// decrement, so it now reads 29 - 1 - 5.
+		Harness.Run("pause", "wait 5.2", "resume");
+		Assert.Equal("00:23", Harness.Text("Canvas_Game/Panel/timerText/timerText"));
 
 		CharInfo bonus = Game_Bee.charInfo;
 		List<string> parts = bonus.bonusJSON[0].list.Select(w => w.str.Replace(bonus.text, "")).ToList();

@@ -72,7 +72,7 @@ public static class Harness {
 	}
 
 	public static void Frames(float seconds) {
-		for (float t = 0; t < seconds; t += 0.05f) {
+		for (int n = (int)Math.Round(seconds / 0.05f); n > 0; n--) {
 			Engine.Step(0.05f);
 		}
 	}
