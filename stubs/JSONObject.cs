@@ -158,7 +158,7 @@ public class JSONObject
 	}
 
 	// Compact JSON that parses back to the same tree.
-	public string Print(bool pretty = false) { return ToToken().ToString(pretty ? Formatting.Indented : Formatting.None); }
+	public string Print() { return ToToken().ToString(Formatting.None); }
 
 	public override string ToString() { return Print(); }
 }

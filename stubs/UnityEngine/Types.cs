@@ -252,7 +252,7 @@ namespace UnityEngine
 	}
 
 	public class Canvas : Behaviour { public int sortingOrder; public bool overrideSorting; }
-	public class CanvasGroup : Behaviour { public bool blocksRaycasts = true, interactable = true; public float alpha = 1; }
+	public class CanvasGroup : Behaviour { public bool blocksRaycasts = true; }
 
 	public abstract class Collider2D : Behaviour { public abstract bool OverlapPoint(Vector2 point); }
 
