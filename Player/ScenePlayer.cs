@@ -112,12 +112,13 @@ public static class ScenePlayer {
 	/// </summary>
 	public static string Show(string path) {
 		StringBuilder sb = new StringBuilder();
+		GameObject go = path == "" ? null : Resolve(path);
 		if (path == "") {
 			foreach (GameObject root in Engine.Roots.Where(r => r.activeSelf)) {
 				Show(root.transform, 0, sb);
 			}
-		} else if (Resolve(path) != null && Resolve(path).activeInHierarchy) {
-			Show(Resolve(path).transform, 0, sb);
+		} else if (go != null && go.activeInHierarchy) {
+			Show(go.transform, 0, sb);
 		} else {
 			sb.Append("not shown: " + path);
 		}
