@@ -216,7 +216,7 @@ namespace UnityEngine
 	{
 		public AudioClip clip;
 		public float volume = 1;
-		public bool loop, mute;
+		public bool loop;
 		float endTime = -1;
 
 		public bool isPlaying { get { return endTime >= 0 && (loop || Time.time < endTime); } }
@@ -224,8 +224,7 @@ namespace UnityEngine
 		public void Play()
 		{
 			endTime = Time.time + clip.length;
-			if (!mute)
-				Engine.Print((loop ? "music: " : "sound: ") + clip.name);
+			Engine.Print((loop ? "music: " : "sound: ") + clip.name);
 		}
 
 		public void Stop() { endTime = -1; }

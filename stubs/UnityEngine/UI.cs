@@ -53,7 +53,6 @@ namespace UnityEngine.EventSystems
 	public class PointerEventData
 	{
 		public GameObject pointerDrag;
-		public Vector2 position;
 		public PointerEventData(EventSystem eventSystem) { }
 	}
 
