@@ -151,12 +151,9 @@ public class GameTests {
 		Harness.Until(() => Harness.Find("Game_Bee") != null);
 		Harness.Frames(1);
 		int money = UserInfo.Instance.money;
-		for (int i = 0; i < 8; i++) {
-			if (Harness.Find("Game_Bee/answerAnims_" + i).activeSelf) {
-				Harness.Click("Game_Bee/answerAnims_" + i);
-			}
-		}
-		Assert.NotEqual(0, Game.self.totalMoney);
+		int shown = Enumerable.Range(0, 8).First(i => Harness.Find("Game_Bee/answerAnims_" + i).activeSelf);
+		Harness.Click("Game_Bee/answerAnims_" + shown);
+		Assert.Equal(60, System.Math.Abs(Game.self.totalMoney));
 		Assert.Equal(money, UserInfo.Instance.money);
 	}
 
