@@ -21,14 +21,15 @@ public static class Harness {
 	static int port;
 
 	public static void Fresh(string token = "token-alice", string account = "alice") {
+		string dataFile = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "data.json");
 		if (Server == null) {
 			GameServer.Log = _ => { };
 			port = FreePort();
-			Server = new GameServer("127.0.0.1:" + port, Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "data.json"));
+			Server = new GameServer("127.0.0.1:" + port, dataFile);
 			Server.Start();
 			Environment.SetEnvironmentVariable("GAME_SERVER_TAIWAN", "127.0.0.1:" + port);
 		}
-		Server.Data = JObject.Parse(File.ReadAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "data.json")));
+		Server.Data = JObject.Parse(File.ReadAllText(dataFile));
 		GameServer.Log = line => { lock (ServerLog) ServerLog.Add(line); };
 		Environment.SetEnvironmentVariable("GAME_DATA_DIR", Path.Combine(Path.GetTempPath(), "game-test-" + Guid.NewGuid().ToString("N")));
 		Restart();
