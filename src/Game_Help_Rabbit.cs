@@ -222,13 +222,16 @@ public class Game_Help_Rabbit : GameBase
 							audioManager.PreloadResourceSound("Sounds/Game/Char/" + pinyin, pinyin);
 						}
 						// Each preload dequeues and runs the next one only when its callback
-						// fires, so sounds load one after another. Nothing here starts the first
-						// entry, and the last one dequeues from an empty queue.
+						// fires, so sounds load one after another. The chain starts after the loop
+						// and ends with an empty last entry.
 						actionQ.Dequeue()();
 					});
 				});
 			}
 		}
+
+		actionQ.Enqueue(delegate () { });
+		actionQ.Dequeue()();
 
 		// Opens a help panel and stores the action the next button will run; the button is
 		// disabled again on press so one click can't run an action twice.

@@ -135,6 +135,8 @@ public class GameTests {
 		Harness.StartHome();
 		Harness.Click("Canvas/Panel_Home/Button_Help");
 		Harness.Until(() => Harness.Find("Game_Help_Rabbit") != null);
+		Dictionary<string, AudioClip> preloaded = (Dictionary<string, AudioClip>)typeof(AudioManager).GetField("preloaded", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(AudioManager.Instance);
+		Assert.All((List<CharInfo>)typeof(Game_Help_Rabbit).GetField("questionList", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(Harness.Find("Game_Help_Rabbit").GetComponent<Game_Help_Rabbit>()), c => Assert.Equal(c.pinyin, preloaded[c.pinyin].name));
 		for (int panel = 0; panel < 5; panel++) {
 			Harness.Until(() => Harness.Find("Game_Help_Rabbit/helpPanels_" + panel).activeSelf && Harness.Find("Game_Help_Rabbit/nextButton/nextButton").GetComponent<Button>().interactable);
 			Harness.Click("Game_Help_Rabbit/nextButton/nextButton");
