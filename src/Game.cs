@@ -172,9 +172,9 @@ public class Game : MonoBehaviour
     // 開啟倒數計時
     public void StartCountDown(int second)
     {
-        // A zero unit means no countdown is active, so any leftover CountDown invoke is cancelled
+        // A nonzero unit means a countdown is still running, so its CountDown invoke is cancelled
         // before a new one is scheduled, so two never tick together.
-        if (timeBarUnit == 0)
+        if (timeBarUnit != 0)
         {
             StopCountDown();
         }
@@ -640,18 +640,21 @@ public class Game : MonoBehaviour
             if (userInfo.Room.gameCode == "Help_Rabbit")
             {
                 // 挑戰題
-                Button bonusButton = resultPanel.transform.Find("Panel/Button_Bonus").GetComponent<Button>();
-                bonusButton.transform.Find("Text").GetComponent<Text>().text = "挑戰題說明";
-                bonusButton.onClick.AddListener(delegate
+                if (!(bonusCharList.Count <= 0))
                 {
-                    audioManager.PlaySound((int)AudioEnum.PlaySound.ButtonClick);
-                    userInfo.Room.gameCode = "Help_Bee";
-                    // Random.Range with an int upper bound excludes it. An empty bonusCharList
-                    // here would throw when clicked.
-                    Game_Help_Bee.charInfo = bonusCharList[Random.Range(0, bonusCharList.Count)];
-                    utils.FadeScene("Game", fading);
-                });
-                resultButtonList.Add(bonusButton);
+                    Button bonusButton = resultPanel.transform.Find("Panel/Button_Bonus").GetComponent<Button>();
+                    bonusButton.transform.Find("Text").GetComponent<Text>().text = "挑戰題說明";
+                    bonusButton.onClick.AddListener(delegate
+                    {
+                        audioManager.PlaySound((int)AudioEnum.PlaySound.ButtonClick);
+                        userInfo.Room.gameCode = "Help_Bee";
+                        // Random.Range with an int upper bound excludes it. The button is set up
+                        // only when bonusCharList has an entry to pick.
+                        Game_Help_Bee.charInfo = bonusCharList[Random.Range(0, bonusCharList.Count)];
+                        utils.FadeScene("Game", fading);
+                    });
+                    resultButtonList.Add(bonusButton);
+                }
                 // 換角色
                 Button helpButton = resultPanel.transform.Find("Panel/Button_Help").GetComponent<Button>();
                 helpButton.onClick.AddListener(delegate

@@ -38,21 +38,18 @@ public class GameBase : MonoBehaviour
         }
     }
 
-    /// <summary>
-    /// Registers itself with Game while the object is being constructed, before Awake, so gameMain
-    /// is available from the start.
-    /// </summary>
     public GameBase()
     {
-        Game.SetGame(this);
-        gameMain = Game.self;
     }
 
     /// <summary>
-    /// Subclasses that override this must call base, or the managers stay null.
+    /// Registers itself with Game when it wakes in the scene, so gameMain is available from the
+    /// start. Subclasses that override this must call base, or the managers stay null.
     /// </summary>
     protected virtual void Awake()
     {
+        Game.SetGame(this);
+        gameMain = Game.self;
         eventSystem = EventSystem.current;
         utils = Singleton<Utils>.Instance;
         actionManager = Singleton<ActionManager>.Instance;

@@ -206,19 +206,22 @@ public class Game_Rabbit : GameBase
             {
                 list.Add(wrongCharList[i % wrongCharList.Count]);
             }
+            // An order without repeats exists only when no character fills more than half the
+            // round, such as one right character six times in ten.
+            bool canAvoidRepeats = list.GroupBy(x => x.text).Max(g => g.Count()) <= (list.Count + 1) / 2;
             for (int j = 0; j < question_max; j++)
             {
                 CharInfo charInfo3;
-                // Never put the same character twice in a row.
+                // Never put the same character twice in a row, unless no order can avoid it.
                 do
                 {
                     charInfo3 = list[rand.Next(list.Count)];
                 }
-                while (questionList.Count > 0 && charInfo3.text == questionList.Last().text);
+                while (canAvoidRepeats && questionList.Count > 0 && charInfo3.text == questionList.Last().text);
                 questionList.Add(charInfo3);
                 list.Remove(charInfo3);
-                // With one item or none left, no dead end is possible.
-                if (list.Count <= 1)
+                // With one item or none left, or when repeats are allowed, no dead end is possible.
+                if (list.Count <= 1 || !canAvoidRepeats)
                 {
                     continue;
                 }

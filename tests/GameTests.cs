@@ -165,6 +165,12 @@ public class GameTests {
 		StartRabbit(3);
 		Game game = Game.self;
 		game.StopCountDown();
+		// A second start while the countdown runs replaces it: still one tick a second.
+		game.StartCountDown(10);
+		game.StartCountDown(10);
+		Harness.Frames(2.5f);
+		Assert.Equal("00:08", Harness.Text("Canvas_Game/Panel/timerText/timerText"));
+		game.StopCountDown();
 		Assert.True(game.Wrong(false));
 		Assert.False(game.Right(false));
 		Assert.Equal(0, game.rightCount);
@@ -194,6 +200,13 @@ public class GameTests {
 		Assert.True(entry["success"].b);
 		Assert.Equal(0, entry["average_ms"].i);
 		Assert.Equal(0, entry["count"].i);
+
+		// A help round without bonus characters offers no challenge that would pick from none.
+		UserInfo.Instance.Room.gameCode = "Help_Rabbit";
+		game.bonusCharList.Clear();
+		game.GameOver();
+		Harness.Frames(5);
+		Assert.DoesNotContain("exception", ScenePlayer.Click("Canvas_Game/Panel/Panel_Result/Panel/Button_Bonus"));
 	}
 
 	[Fact]
@@ -205,6 +218,8 @@ public class GameTests {
 		UserInfo.Instance.Room.gameCode = "Bee";
 		Singleton<Utils>.Instance.FadeScene("Game", null);
 		Harness.Until(() => Harness.Find("Game_Bee") != null);
+		// A game component that the engine constructs apart from the scene, as a prefab load does.
+		new Game_Rabbit();
 		Harness.Frames(6);
 		Assert.Equal(new[] { "河水", "河邊" }, Game.self.wrongCharList.Select(c => c.word).OrderByDescending(w => w == "河水").ToArray());
 		Assert.Single(Harness.Output, l => l == "sound: game_over");
@@ -227,5 +242,11 @@ public class GameTests {
 			}
 			Object.Destroy(rabbit.gameObject);
 		}
+		// One right character six times in ten: no order avoids a repeat, and the draw still ends.
+		SystemManager.Instance.SetValue("question_right", "6");
+		UserInfo.Instance.GetQuestion()["right"].list.RemoveRange(1, 5);
+		Game_Rabbit one = new GameObject("Game_Rabbit").AddComponent<Game_Rabbit>();
+		Assert.True(System.Threading.Tasks.Task.Run(() => Engine.Step(0.05f)).Wait(5000));
+		Assert.Equal(6, ((List<CharInfo>)field.GetValue(one)).Count(c => c.text == "河"));
 	}
 }
