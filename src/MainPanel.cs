@@ -563,7 +563,8 @@ public class MainPanel : MonoBehaviour
 								{
 									string level = jLevel[j]["level"].n.ToString();
 									string semester = jLevel[j]["semester"].n.ToString();
-									string lesson = jLevel[j]["lesson"].n.ToString();
+									// An empty lesson reads as number 0, which names no lesson.
+									string lesson = jLevel[j]["lesson"].n > 0 ? jLevel[j]["lesson"].n.ToString() : "";
 									if (!jGroup.HasField(level))
 									{
 										jGroup.AddField(level, new JSONObject());
