@@ -258,6 +258,12 @@ public class Avatar2D : Singleton<Avatar2D> {
 			}
 		}
 
+		// The linked slots show only what this avatar's items link, so an earlier item's second
+		// sprite does not stay beside an item without one.
+		for (int t = 11; t <= 13; t++) {
+			root.transform.Find("Image_" + t).gameObject.SetActive(false);
+		}
+
 		// Entry i goes to slot i. More than ten entries throws, and each index needs an Image_<i +
 		// 1> child or Find returns null. A name not in the slot's dictionary, including an empty
 		// one, hides the slot.

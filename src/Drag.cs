@@ -3,6 +3,9 @@ using UnityEngine.EventSystems;
 using UnityEngine.UI;
 using UnityEngine.Events;
 
+	[System.Serializable]
+	public class DragEvent : UnityEvent<int> { }
+
 /// <summary>
 /// Each tile has its own Canvas, so its sorting order can lift it above the others while it is
 /// dragged.
@@ -12,9 +15,6 @@ using UnityEngine.Events;
 [RequireComponent(typeof(GraphicRaycaster))]
 
 	
-	[System.Serializable]
-	public class DragEvent : UnityEvent<int> { }
-
     public class Drag : MonoBehaviour,
 		IBeginDragHandler,
 		IDragHandler,

@@ -16,12 +16,15 @@ internal class Notifier : IDisposable {
     _queue = new Queue<NotificationMessage> ();
     _sync = ((ICollection) _queue).SyncRoot;
 
-    // The worker keeps taking from the queue after Close until it is empty, sleeping 500 ms
-    // whenever it finds nothing, then signals _exited.
+    // The worker shows each message it takes, and keeps taking from the queue after Close until
+    // it is empty, sleeping 500 ms whenever it finds nothing, then signals _exited.
     ThreadPool.QueueUserWorkItem (
       state => {
         while (_enabled || Count > 0) {
-          if (dequeue () == null)
+          NotificationMessage message = dequeue ();
+          if (message != null)
+            Console.WriteLine (message);
+          else
             Thread.Sleep (500);
         }
 

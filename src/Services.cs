@@ -116,15 +116,18 @@ public class Services : Singleton<Services> {
 				// A successful open resets the retry count, so each new disconnect gets the full
 				// ReconnectLimit.
 				_reconnectCount = 0;
-				if(Game.self != null) {
-					GameObject canvas = GameObject.Find("Canvas");
-					Fading fading = null;
-					if(canvas != null) {
-						fading = canvas.GetComponent<Fading>();
+				// Runs on the socket's thread, so the scene is changed on the main thread.
+				Loom.QueueOnMainThread(() => {
+					if(Game.self != null) {
+						GameObject canvas = GameObject.Find("Canvas");
+						Fading fading = null;
+						if(canvas != null) {
+							fading = canvas.GetComponent<Fading>();
+						}
+						
+						Singleton<Utils>.Instance.FadeScene("Game", fading);
 					}
-					
-					Singleton<Utils>.Instance.FadeScene("Game", fading);
-				}
+				});
 			};
 
 			_webSocket.OnMessage += (sender, e) => {
@@ -133,8 +136,8 @@ public class Services : Singleton<Services> {
 						JSONObject json = new JSONObject(e.Data);
 						_channel.OnMessage(json["channel"].str, json);
 					} else if(e.IsBinary) {
-						JSONObject json = new JSONObject();
-						json.AddField("data", e.RawData.ToString());
+						// A binary frame carries the same JSON message as UTF-8 bytes.
+						JSONObject json = new JSONObject(System.Text.Encoding.UTF8.GetString(e.RawData));
 
 						_channel.OnMessage(json["channel"].str, json);
 					}
@@ -142,17 +145,18 @@ public class Services : Singleton<Services> {
 			};
 
 			_webSocket.OnClose += (sender, e) => {
-				// Runs on the socket's thread. A limit of zero turns reconnecting off.
-				if(_webSocket != null && _reconnectLimit > 0) {
+				// Runs on the socket's thread. A limit of zero turns reconnecting off, and a socket
+				// that Disconnect has cleared or a later Init has replaced is not retried.
+				if(_webSocket == sender && _reconnectLimit > 0) {
 					if(_reconnectCount < _reconnectLimit) {
 						if(_reconnectWaitMS > 0) {
 							lock(_monitor) {
-								// Disconnect pulses the monitor to end this wait early; a null
-								// socket afterwards means Disconnect was called, so no retry is
-								// made.
+								// Disconnect pulses the monitor to end this wait early; another
+								// socket afterwards means Disconnect or Init was called, so no
+								// retry is made.
 								System.Threading.Monitor.Wait(_monitor, TimeSpan.FromMilliseconds(_reconnectWaitMS));
 							}
-							if(_webSocket == null) {
+							if(_webSocket != sender) {
 								return;
 							}
 						}
@@ -172,11 +176,11 @@ public class Services : Singleton<Services> {
 					_reconnectCount = 0;
 				}
 
-				// When Disconnect has already cleared the socket, only the loading panel is
-				// closed.
+				// When Disconnect has already cleared the socket, or Init has replaced it, only the
+				// loading panel is closed.
 				Loom.QueueOnMainThread(() => {
 					LoadingPanel.Close();
-					if(_webSocket != null) {
+					if(_webSocket == sender) {
 						MessagePanel.ShowMessage(LanguageService.Instance.GetStringByKey("disconnect"), () => {
 							GameObject canvas = GameObject.Find("Canvas");
 							Fading fading = null;

@@ -33,6 +33,8 @@ public class PartsTests {
 		Assert.Equal("hello", Harness.Text("MessagePanel/Text"));
 		Assert.Equal("ping", got);
 		Assert.DoesNotContain(Harness.ServerLog, l => l.Contains("too early"));
+		services.WebSocket.Send(System.Text.Encoding.UTF8.GetBytes("{\"channel\":\"Own\",\"msg\":\"bytes\"}"));
+		Harness.Until(() => got == "bytes");
 		Ok();
 
 		int errors = 0;
@@ -51,6 +53,15 @@ public class PartsTests {
 		Harness.Until(() => Harness.Count("MessagePanel") == 1);
 		Ok();
 		Assert.Equal("", PlayerPrefs.GetString("access_token"));
+
+		// A second Init drops the first socket, whose late close leaves the new one alone.
+		services.Init(RelayUrl());
+		services.Connect();
+		Harness.Until(() => services.IsConnect());
+		System.Threading.Thread.Sleep(500);
+		Harness.Frames(0.1f);
+		Assert.True(services.IsConnect());
+		Assert.Equal(0, Harness.Count("MessagePanel") + Harness.Count("LoadingPanel"));
 		services.Disconnect();
 	}
 
@@ -97,6 +108,12 @@ public class PartsTests {
 		channel.OnMessage("b", new JSONObject());
 		Harness.Frames(0.1f);
 		Assert.Equal("2", got);
+		// A channel unregistered before the main thread runs its message drops it.
+		channel.OnMessage("a", new JSONObject());
+		channel.UnRegister("a");
+		Harness.Frames(0.1f);
+		Assert.Equal("2", got);
+		Assert.DoesNotContain(Harness.Output, l => l.Contains("exception"));
 	}
 
 	[Fact]
@@ -154,21 +171,27 @@ public class PartsTests {
 		Assert.Equal("body_color_2", root.transform.Find("Image_11").GetComponent<Image>().sprite.name);
 		Assert.Equal("hair_1_1", root.transform.Find("Image_12").GetComponent<Image>().sprite.name);
 		Assert.False(root.transform.Find("Image_9").gameObject.activeSelf);
-		root = avatar.Load(root, new JSONObject("{\"avatar\":[\"face_b_color_3\",\"nope\"]}"));
+		root = avatar.Load(root, new JSONObject("{\"avatar\":[\"face_b_color_3\",\"nope\",\"\",\"\",\"\",\"hair_5\"]}"));
 		Assert.False(root.transform.Find("Image_2").gameObject.activeSelf);
+		Assert.False(root.transform.Find("Image_12").gameObject.activeSelf);
 		Assert.Equal("body_color_3", root.transform.Find("Image_11").GetComponent<Image>().sprite.name);
 		Assert.Null(avatar.GetItem(5, "nope"));
 		Assert.Equal("shop_hair_3", avatar.GetShopSprite(avatar.GetItem(5, "hair_3_2").shopName).name);
 	}
 
 	[Fact]
-	public void J15_the_notifier_drains_its_queue_on_Close_and_ignores_later_messages() {
+	public void J15_the_notifier_shows_its_queue_drains_it_on_Close_and_ignores_later_messages() {
+		System.IO.TextWriter console = Console.Out;
+		System.IO.StringWriter shown = new System.IO.StringWriter();
+		Console.SetOut(shown);
 		Notifier notifier = new Notifier();
 		for (int i = 0; i < 3; i++) {
 			notifier.Notify(new NotificationMessage { Summary = "s", Body = "b" + i });
 		}
 		notifier.Close();
+		Console.SetOut(console);
 		Assert.Equal(0, notifier.Count);
+		Assert.Equal("s: b0\ns: b1\ns: b2\n", shown.ToString().Replace("\r", ""));
 		notifier.Notify(new NotificationMessage { Summary = "s", Body = "late" });
 		Assert.Equal(0, notifier.Count);
 	}

@@ -1,6 +1,7 @@
 // Stand-in for the game server: a plain HTTP server on a loopback address that answers the APIs
 // the game calls from one data file, serves placeholder download files, and relays websocket
-// text messages to every connected client. It prints one line per request and per message.
+// text and binary messages to every connected client. It prints one line per request and per
+// message.
 using System;
 using System.IO;
 using System.Linq;
@@ -153,7 +154,10 @@ public class GameServer
 		protected override void OnMessage(MessageEventArgs e)
 		{
 			Log("relay " + e.Data);
-			Sessions.Broadcast(e.Data);
+			if (e.IsBinary)
+				Sessions.Broadcast(e.RawData);
+			else
+				Sessions.Broadcast(e.Data);
 		}
 	}
 
