@@ -38,10 +38,6 @@ public class GameBase : MonoBehaviour
         }
     }
 
-    public GameBase()
-    {
-    }
-
     /// <summary>
     /// Registers itself with Game when it wakes in the scene, so gameMain is available from the
     /// start. Subclasses that override this must call base, or the managers stay null.
