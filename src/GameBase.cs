@@ -82,16 +82,16 @@ public class GameBase : MonoBehaviour
 
     public virtual JSONObject CreateHistory()
     {
-        JSONObject jSONObject = new JSONObject();
-        jSONObject.AddField("difficult", difficult);
-        jSONObject.AddField("question", question);
-        jSONObject.AddField("reaction", reaction);
-        return jSONObject;
+        JSONObject json = new JSONObject();
+        json.AddField("difficult", difficult);
+        json.AddField("question", question);
+        json.AddField("reaction", reaction);
+        return json;
     }
 
     public virtual void Stop()
     {
-        base.enabled = false;
+        enabled = false;
     }
 
     public virtual void Replay(Button btn)

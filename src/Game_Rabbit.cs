@@ -77,7 +77,7 @@ public class Game_Rabbit : GameBase
 
     private void Start()
     {
-        if ((bool)(UnityEngine.Object)gameMain)
+        if (gameMain)
         {
             gameMain.SetMainColor(Color.white);
         }
@@ -110,10 +110,10 @@ public class Game_Rabbit : GameBase
         }
         questionJSON = Singleton<UserInfo>.Instance.GetQuestion();
         radical = questionJSON["radical"].str;
-        for (int j = 0; j < questionJSON["right"].list.Count; j++)
+        for (int i = 0; i < questionJSON["right"].list.Count; i++)
         {
             CharInfo charInfo = new CharInfo();
-            charInfo.text = questionJSON["right"].list[j].str;
+            charInfo.text = questionJSON["right"].list[i].str;
             charInfo.isRight = true;
             if (systemManager.charDict.ContainsKey(charInfo.text))
             {
@@ -123,69 +123,69 @@ public class Game_Rabbit : GameBase
         }
         // Wrong characters come as object keys whose numeric value is the error type later written
         // to history.
-        for (int k = 0; k < questionJSON["wrong"].keys.Count; k++)
+        for (int i = 0; i < questionJSON["wrong"].keys.Count; i++)
         {
-            CharInfo charInfo2 = new CharInfo();
-            charInfo2.text = questionJSON["wrong"].keys[k];
-            charInfo2.isRight = false;
-            charInfo2.errType = (int)questionJSON["wrong"][charInfo2.text].n;
-            if (systemManager.charDict.ContainsKey(charInfo2.text))
+            CharInfo charInfo = new CharInfo();
+            charInfo.text = questionJSON["wrong"].keys[i];
+            charInfo.isRight = false;
+            charInfo.errType = (int)questionJSON["wrong"][charInfo.text].n;
+            if (systemManager.charDict.ContainsKey(charInfo.text))
             {
-                charInfo2.pinyin = systemManager.charDict[charInfo2.text].pinyin;
+                charInfo.pinyin = systemManager.charDict[charInfo.text].pinyin;
             }
-            wrongCharList.Add(charInfo2);
+            wrongCharList.Add(charInfo);
         }
         if (questionJSON.HasField("word"))
         {
-            for (int l = 0; l < questionJSON["word"][0].keys.Count; l++)
+            for (int i = 0; i < questionJSON["word"][0].keys.Count; i++)
             {
-                string key = questionJSON["word"][0].keys[l];
-                string str = questionJSON["word"][0][key].str;
+                string key = questionJSON["word"][0].keys[i];
+                string word = questionJSON["word"][0][key].str;
                 // Indexes of every right character equal to the key, so duplicate characters all
                 // receive the word.
-                int[] array = (from x in rightCharList.Select((CharInfo x, int index) => (!(x.text == key)) ? (-1) : index)
-                               where x != -1
-                               select x).ToArray();
-                for (int m = 0; m < array.Count(); m++)
+                int[] indexes = (from x in rightCharList.Select((x, index) => x.text == key ? index : -1)
+                                 where x != -1
+                                 select x).ToArray();
+                for (int j = 0; j < indexes.Length; j++)
                 {
-                    int num = array[m];
-                    rightCharList[num].word = str;
-                    if (systemManager.wordDict.ContainsKey(str))
+                    int charIndex = indexes[j];
+                    rightCharList[charIndex].word = word;
+                    if (systemManager.wordDict.ContainsKey(word))
                     {
-                        rightCharList[num].wordPinyin = systemManager.wordDict[str].pinyin;
+                        rightCharList[charIndex].wordPinyin = systemManager.wordDict[word].pinyin;
                     }
                 }
             }
-            for (int n = 0; n < questionJSON["word"][1].keys.Count; n++)
+            for (int i = 0; i < questionJSON["word"][1].keys.Count; i++)
             {
-                string key2 = questionJSON["word"][1].keys[n];
-                string str2 = questionJSON["word"][1][key2].str;
-                int[] array2 = (from x in wrongCharList.Select((CharInfo x, int index) => (!(x.text == key2)) ? (-1) : index)
-                                where x != -1
-                                select x).ToArray();
-                for (int num2 = 0; num2 < array2.Count(); num2++)
+                string key = questionJSON["word"][1].keys[i];
+                string word = questionJSON["word"][1][key].str;
+                int[] indexes = (from x in wrongCharList.Select((x, index) => x.text == key ? index : -1)
+                                 where x != -1
+                                 select x).ToArray();
+                for (int j = 0; j < indexes.Length; j++)
                 {
-                    int num3 = array2[num2];
-                    wrongCharList[num3].word = str2;
-                    if (systemManager.wordDict.ContainsKey(str2))
+                    int charIndex = indexes[j];
+                    wrongCharList[charIndex].word = word;
+                    if (systemManager.wordDict.ContainsKey(word))
                     {
-                        wrongCharList[num3].wordPinyin = systemManager.wordDict[str2].pinyin;
+                        wrongCharList[charIndex].wordPinyin = systemManager.wordDict[word].pinyin;
                     }
                 }
             }
         }
         if (questionJSON.HasField("bonus"))
         {
-            for (int num4 = 0; num4 < questionJSON["bonus"].keys.Count; num4++)
+            for (int i = 0; i < questionJSON["bonus"].keys.Count; i++)
             {
-                string key3 = questionJSON["bonus"].keys[num4];
-                int[] array3 = (from x in rightCharList.Select((CharInfo x, int index) => (!(x.text == key3)) ? (-1) : index)
-                                where x != -1
-                                select x).ToArray();
-                for (int num5 = 0; num5 < array3.Count(); num5++)
+                string key = questionJSON["bonus"].keys[i];
+                int[] indexes = (from x in rightCharList.Select((x, index) => x.text == key ? index : -1)
+                                 where x != -1
+                                 select x).ToArray();
+                for (int j = 0; j < indexes.Length; j++)
                 {
-                    int num6 = array3[num5];
-                    rightCharList[num6].bonusJSON = questionJSON["bonus"][key3];
+                    int charIndex = indexes[j];
+                    rightCharList[charIndex].bonusJSON = questionJSON["bonus"][key];
                 }
             }
         }
@@ -211,15 +211,15 @@ public class Game_Rabbit : GameBase
             bool canAvoidRepeats = list.GroupBy(x => x.text).Max(g => g.Count()) <= (list.Count + 1) / 2;
             for (int j = 0; j < question_max; j++)
             {
-                CharInfo charInfo3;
+                CharInfo charInfo;
                 // Never put the same character twice in a row, unless no order can avoid it.
                 do
                 {
-                    charInfo3 = list[rand.Next(list.Count)];
+                    charInfo = list[rand.Next(list.Count)];
                 }
-                while (canAvoidRepeats && questionList.Count > 0 && charInfo3.text == questionList.Last().text);
-                questionList.Add(charInfo3);
-                list.Remove(charInfo3);
+                while (canAvoidRepeats && questionList.Count > 0 && charInfo.text == questionList.Last().text);
+                questionList.Add(charInfo);
+                list.Remove(charInfo);
                 // With one item or none left, or when repeats are allowed, no dead end is possible.
                 if (list.Count <= 1 || !canAvoidRepeats)
                 {
@@ -230,7 +230,7 @@ public class Game_Rabbit : GameBase
                 // example, a pool of A, A after picking A leaves only A.
                 string text = list[0].text;
                 int k;
-                for (k = 1; k < list.Count && !(list[k].text != text); k++)
+                for (k = 1; k < list.Count && list[k].text == text; k++)
                 {
                 }
                 if (k == list.Count)
@@ -246,10 +246,10 @@ public class Game_Rabbit : GameBase
         if (radical.IndexOf("!") == 0)
         {
             Image img = radicalText.transform.parent.Find("Image").GetComponent<Image>();
-            string text2 = radical.Replace("!", "");
-            if (systemManager.gameDataDict.ContainsKey(text2))
+            string id = radical.Replace("!", "");
+            if (systemManager.gameDataDict.ContainsKey(id))
             {
-                string url = systemManager.gameDataDict[text2];
+                string url = systemManager.gameDataDict[id];
                 utils.LoadImage(url, delegate (Sprite sprite)
                 {
                     img.sprite = sprite;
@@ -263,14 +263,14 @@ public class Game_Rabbit : GameBase
             radicalText.text = radical;
         }
         radicalText.transform.parent.gameObject.SetActive(true);
-        if ((bool)(UnityEngine.Object)gameMain)
+        if (gameMain)
         {
             gameMain.radical = radical;
-            for (int l = 0; l < questionList.Count; l++)
+            for (int i = 0; i < questionList.Count; i++)
             {
-                if (questionList[l].bonusJSON != null)
+                if (questionList[i].bonusJSON != null)
                 {
-                    gameMain.bonusCharList.Add(questionList[l]);
+                    gameMain.bonusCharList.Add(questionList[i]);
                 }
             }
             gameMain.allCount = questionList.Count;
@@ -278,9 +278,9 @@ public class Game_Rabbit : GameBase
         // Sounds preload one at a time: each completion callback dequeues and runs the next
         // action, and the last action starts the first question.
         Queue<UnityAction> actionQ = new Queue<UnityAction>();
-        for (int m = 0; m < questionList.Count; m++)
+        for (int i = 0; i < questionList.Count; i++)
         {
-            string name = questionList[m].pinyin;
+            string name = questionList[i].pinyin;
             if (!string.IsNullOrEmpty(name))
             {
                 actionQ.Enqueue(delegate
@@ -294,7 +294,7 @@ public class Game_Rabbit : GameBase
                         actionQ.Dequeue()();
                     });
                 });
-                string wordPinyin = questionList[m].wordPinyin;
+                string wordPinyin = questionList[i].wordPinyin;
                 if (!string.IsNullOrEmpty(wordPinyin))
                 {
                     actionQ.Enqueue(delegate
@@ -345,13 +345,13 @@ public class Game_Rabbit : GameBase
     {
         base.CreateQuestion();
         reaction = "";
-        int num;
+        int nextIndex;
         do
         {
-            num = rand.Next(6);
+            nextIndex = rand.Next(6);
         }
-        while (num == answerIndex);
-        answerIndex = num;
+        while (nextIndex == answerIndex);
+        answerIndex = nextIndex;
         CharInfo charInfo = questionList[currentQuestionIndex];
         // Wrong characters must be left alone, so for them a timeout is the correct outcome.
         answerIgnore = !charInfo.isRight;
@@ -393,21 +393,21 @@ public class Game_Rabbit : GameBase
     /// </summary>
     private void Answer(int index, bool timeout = false)
     {
-        if ((bool)(UnityEngine.Object)gameMain)
+        if (gameMain)
         {
             gameMain.StopCountDown();
         }
         eventSystem.enabled = false;
-        reaction = (timeout ? "0" : "1");
+        reaction = timeout ? "0" : "1";
         actionManager.StopAnimation(rabbitAnims[answerIndex], false, "");
-        float num = 0.5f;
+        float delay = 0.5f;
         // Correct when a tap lands on a right character (false == false) or a wrong one times out
         // (true == true).
         if (answerIgnore == timeout)
         {
             if (answerIgnore)
             {
-                if ((bool)(UnityEngine.Object)gameMain)
+                if (gameMain)
                 {
                     gameMain.Right(true);
                 }
@@ -415,17 +415,17 @@ public class Game_Rabbit : GameBase
             }
             else
             {
-                if ((bool)(UnityEngine.Object)gameMain)
+                if (gameMain)
                 {
                     gameMain.Right(true);
                 }
-                if ((bool)(UnityEngine.Object)gameMain)
+                if (gameMain)
                 {
                     gameMain.rightCharList.Add(questionList[currentQuestionIndex]);
                 }
                 audioManager.PlaySound(0, -1f);
                 rabbitRightMoney.text = "+" + money;
-                if ((bool)(UnityEngine.Object)gameMain)
+                if (gameMain)
                 {
                     gameMain.AdjustMoney(money);
                 }
@@ -442,10 +442,10 @@ public class Game_Rabbit : GameBase
                     rabbitRightAnim.transform.parent.gameObject.SetActive(false);
                 });
                 // Extra second so the success effects finish before the next question.
-                num += 1f;
+                delay += 1f;
             }
             SaveQuestion();
-            actionManager.StartDelayProcess(num, delegate
+            actionManager.StartDelayProcess(delay, delegate
             {
                 eventSystem.enabled = true;
                 currentQuestionIndex++;
@@ -465,11 +465,11 @@ public class Game_Rabbit : GameBase
         }
         else if (timeout)
         {
-            if ((bool)(UnityEngine.Object)gameMain)
+            if (gameMain)
             {
                 gameMain.Wrong(true);
             }
-            if ((bool)(UnityEngine.Object)gameMain)
+            if (gameMain)
             {
                 gameMain.otherCharList.Add(questionList[currentQuestionIndex]);
             }
@@ -477,16 +477,16 @@ public class Game_Rabbit : GameBase
         }
         else
         {
-            if ((bool)(UnityEngine.Object)gameMain)
+            if (gameMain)
             {
                 gameMain.Wrong(true);
             }
-            if ((bool)(UnityEngine.Object)gameMain)
+            if (gameMain)
             {
                 gameMain.wrongCharList.Add(questionList[currentQuestionIndex]);
             }
             rabbitWrongMoney.text = "-" + money;
-            if ((bool)(UnityEngine.Object)gameMain)
+            if (gameMain)
             {
                 gameMain.AdjustMoney(-money);
             }
@@ -502,10 +502,10 @@ public class Game_Rabbit : GameBase
             {
                 rabbitWrongAnim.transform.parent.gameObject.SetActive(false);
             });
-            num += 1f;
+            delay += 1f;
         }
         SaveQuestion();
-        actionManager.StartDelayProcess(num, delegate
+        actionManager.StartDelayProcess(delay, delegate
         {
             eventSystem.enabled = true;
             currentQuestionIndex++;
@@ -525,18 +525,18 @@ public class Game_Rabbit : GameBase
     public override JSONObject CreateHistory()
     {
         int speed = Singleton<UserInfo>.Instance.Room.speed;
-        JSONObject jSONObject = new JSONObject();
-        jSONObject.AddField("difficult", speed);
-        jSONObject.AddField("question", radical);
-        jSONObject.AddField("param_1", question);
-        jSONObject.AddField("reaction", reaction);
-        if ((bool)gameMain && !gameMain.isSuccess)
+        JSONObject json = new JSONObject();
+        json.AddField("difficult", speed);
+        json.AddField("question", radical);
+        json.AddField("param_1", question);
+        json.AddField("reaction", reaction);
+        if (gameMain && !gameMain.isSuccess)
         {
             // Only on a failed round; uses the error type of the current question, which is 0 for
             // right characters.
-            jSONObject.AddField("count", questionList[currentQuestionIndex].errType);
+            json.AddField("count", questionList[currentQuestionIndex].errType);
         }
-        return jSONObject;
+        return json;
     }
 
     public override void Stop()
@@ -546,7 +546,7 @@ public class Game_Rabbit : GameBase
         actionManager.StopAllAnimation();
         actionManager.StopAllTween();
         actionManager.StopAllProcess();
-        base.enabled = false;
+        enabled = false;
     }
 
     public override void Replay(Button btn)
@@ -565,7 +565,7 @@ public class Game_Rabbit : GameBase
 
     public override void GameOver()
     {
-        if ((bool)(UnityEngine.Object)gameMain)
+        if (gameMain)
         {
             gameMain.GameOver();
         }
