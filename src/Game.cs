@@ -640,7 +640,7 @@ public class Game : MonoBehaviour
             if (userInfo.Room.gameCode == "Help_Rabbit")
             {
                 // 挑戰題
-                if (!(bonusCharList.Count <= 0))
+                if (bonusCharList.Count > 0)
                 {
                     Button bonusButton = resultPanel.transform.Find("Panel/Button_Bonus").GetComponent<Button>();
                     bonusButton.transform.Find("Text").GetComponent<Text>().text = "挑戰題說明";
@@ -696,7 +696,7 @@ public class Game : MonoBehaviour
                 resultButtonList.Add(nextButton);
 
                 // 挑戰題
-                if (percent >= system.GetFloat("bonus_percent", 0.9f) && !(bonusCharList.Count <= 0))
+                if (percent >= system.GetFloat("bonus_percent", 0.9f) && bonusCharList.Count > 0)
                 {
                     Button bonusButton = resultPanel.transform.Find("Panel/Button_Bonus").GetComponent<Button>();
                     bonusButton.onClick.AddListener(delegate

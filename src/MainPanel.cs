@@ -641,8 +641,7 @@ public class MainPanel : MonoBehaviour
 		updateData.AddField("version_word", PlayerPrefs.GetInt("pp_version_word", 0));
 		updateData.AddField("version_sound", PlayerPrefs.GetInt("pp_version_sound", 0));
 		updateData.AddField("version_game_data", PlayerPrefs.GetInt("pp_version_game_data", 0));
-		RestfulHandler requestHandler = null;
-		requestHandler = new RestfulHandler((JSONObject json) => {
+		RestfulHandler requestHandler = new RestfulHandler((JSONObject json) => {
 			if (json.HasField("errcode") && (int)json["errcode"].n > 0)
 			{
 				LoadingPanel.Close();
@@ -710,7 +709,7 @@ public class MainPanel : MonoBehaviour
 								counter++;
 							}
 							downloadCounter++;
-							LoadingPanel.SetDetail("下載資料中(sound)..." + ((float)downloadCounter / (float)downloadURLs.Count * 100f).ToString("0.0") + "%");
+							LoadingPanel.SetDetail("下載資料中(sound)..." + ((float)downloadCounter / downloadURLs.Count * 100f).ToString("0.0") + "%");
 							actionQ.Dequeue()();
 						});
 					});
@@ -784,7 +783,7 @@ public class MainPanel : MonoBehaviour
 								counter++;
 							}
 							downloadCounter++;
-							LoadingPanel.SetDetail("下載資料中(image)..." + ((float)downloadCounter / (float)downloadURLs.Count * 100f).ToString("0.0") + "%");
+							LoadingPanel.SetDetail("下載資料中(image)..." + ((float)downloadCounter / downloadURLs.Count * 100f).ToString("0.0") + "%");
 							actionQ.Dequeue()();
 						});
 					});
