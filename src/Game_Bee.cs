@@ -203,7 +203,7 @@ public class Game_Bee : GameBase
                 gameMain.rightCharList.Add(item);
             }
 
-            audioManager.PlaySound(0);
+            audioManager.PlaySound((int)AudioEnum.PlaySound.ButtonClick);
             // The word sound is delayed slightly so it follows the click sound rather than
             // overlapping it.
             actionManager.StartDelayProcess(0.2f, () =>

@@ -38,7 +38,7 @@ public class Game_Help_Bee : GameBase
 
         UnityAction action = actionManager.Create(() =>
         {
-            audioManager.PlaySound(0);
+            audioManager.PlaySound(SoundType.Touch);
             if (gameMain)
             {
                 gameMain.Exit();
@@ -53,7 +53,7 @@ public class Game_Help_Bee : GameBase
         int lastHelpIndex = 0;
         nextButton.onClick.AddListener(() =>
         {
-            audioManager.PlaySound(0);
+            audioManager.PlaySound(SoundType.Touch);
             helpPanels[lastHelpIndex].SetActive(false);
             nextButton.interactable = false;
             nextAction();

@@ -423,7 +423,7 @@ public class Game_Rabbit : GameBase
                 {
                     gameMain.rightCharList.Add(questionList[currentQuestionIndex]);
                 }
-                audioManager.PlaySound(0, -1f);
+                audioManager.PlaySound((int)AudioEnum.PlaySound.ButtonClick, -1f);
                 rabbitRightMoney.text = "+" + money;
                 if (gameMain)
                 {

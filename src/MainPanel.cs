@@ -84,10 +84,10 @@ public class MainPanel : MonoBehaviour
 		UnityEvent quitEvent = homePanel.transform.Find("Button_Back").GetComponent<Button>().onClick;
 		UnityAction quitAction = () =>
 		{
-			audioManager.PlaySound(0);
+			audioManager.PlaySound((int)AudioEnum.PlaySound.ButtonClick);
 			MessagePanel.ShowOkCancel("離開遊戲?", () =>
 			{
-				audioManager.PlaySound(0);
+				audioManager.PlaySound((int)AudioEnum.PlaySound.ButtonClick);
 				Application.Quit();
 			});
 		};
@@ -98,7 +98,7 @@ public class MainPanel : MonoBehaviour
 
 		UnityAction exitMenuAction = actionManager.Create(() =>
 		{
-			audioManager.PlaySound(0);
+			audioManager.PlaySound((int)AudioEnum.PlaySound.ButtonClick);
 			// Raycasts are blocked during the fade-out so that taps cannot act on a closing panel.
 			// They are turned back on when the animation ends.
 			menuPanel.GetComponent<CanvasGroup>().blocksRaycasts = false;
@@ -115,7 +115,7 @@ public class MainPanel : MonoBehaviour
 		Transform menuSubContent = menuSubPanel.transform.Find("Scroll View/Viewport/Content");
 		UnityAction exitMenuSubAction = actionManager.Create(() =>
 		{
-			audioManager.PlaySound(0);
+			audioManager.PlaySound((int)AudioEnum.PlaySound.ButtonClick);
 			menuSubPanel.GetComponent<CanvasGroup>().blocksRaycasts = false;
 			menuSubPanel.transform.Find("Image_Bg").GetComponent<Animation>().Play("mask_bg_zoomout_2");
 			actionManager.PlayAnimation(menuSubPanel.GetComponent<Animation>(), "dialog_fadeout", () =>
@@ -127,7 +127,7 @@ public class MainPanel : MonoBehaviour
 		menuSubPanel.transform.Find("Button_Back").GetComponent<Button>().onClick.AddListener(exitMenuSubAction);
 
 		menuPanel.transform.Find("Button_News").GetComponent<Button>().onClick.AddListener(() => {
-			audioManager.PlaySound(0);
+			audioManager.PlaySound((int)AudioEnum.PlaySound.ButtonClick);
 			// The children are gathered into a list first and destroyed afterwards, so the
 			// transform is not changed while it is being looped over.
 			List<GameObject> toDestroy = new List<GameObject>();
@@ -179,7 +179,7 @@ public class MainPanel : MonoBehaviour
 		});
 
 		menuPanel.transform.Find("Button_About").GetComponent<Button>().onClick.AddListener(() => {
-			audioManager.PlaySound(0);
+			audioManager.PlaySound((int)AudioEnum.PlaySound.ButtonClick);
 			List<GameObject> toDestroy = new List<GameObject>();
 			foreach (Transform t in menuSubContent)
 			{
@@ -201,14 +201,14 @@ public class MainPanel : MonoBehaviour
 		});
 
 		menuPanel.transform.Find("Button_Link").GetComponent<Button>().onClick.AddListener(() => {
-			audioManager.PlaySound(0);
+			audioManager.PlaySound((int)AudioEnum.PlaySound.ButtonClick);
 			Application.OpenURL("http://portal.example/brain/index.html");
 		});
 
 		Text musicEnableText = menuPanel.transform.Find("Button_Music/Text_Enable").GetComponent<Text>();
 		Image musicEnableImage = menuPanel.transform.Find("Button_Music/Image").GetComponent<Image>();
 		menuPanel.transform.Find("Button_Music").GetComponent<Button>().onClick.AddListener(() => {
-			audioManager.PlaySound(0);
+			audioManager.PlaySound((int)AudioEnum.PlaySound.ButtonClick);
 			// Reads the current state before flipping it. Every value below is set for the new
 			// state, which is the opposite of isEnable.
 			bool isEnable = PlayerPrefs.GetInt("pp_music", 1) > 0;
@@ -225,12 +225,12 @@ public class MainPanel : MonoBehaviour
 		menuPanel.transform.Find("Text_Version").GetComponent<Text>().text = "版本資訊: "+Application.version;
 
 		menuPanel.transform.Find("Button_Login").GetComponent<Button>().onClick.AddListener(() => {
-			audioManager.PlaySound(0);
+			audioManager.PlaySound((int)AudioEnum.PlaySound.ButtonClick);
 			SceneManager.LoadScene("Launch", LoadSceneMode.Single);
 			menuPanel.SetActive(false);
 		});
 		menuPanel.transform.Find("Button_Logout").GetComponent<Button>().onClick.AddListener(() => {
-			audioManager.PlaySound(0);
+			audioManager.PlaySound((int)AudioEnum.PlaySound.ButtonClick);
 			MessagePanel.ShowOkCancel(lang.GetStringByKey("is_logout"), () => {
 				logoutHandler();
 			});
@@ -238,7 +238,7 @@ public class MainPanel : MonoBehaviour
 
 		UnityAction exitSpeedAction = actionManager.Create(() =>
 		{
-			audioManager.PlaySound(0);
+			audioManager.PlaySound((int)AudioEnum.PlaySound.ButtonClick);
 			speedPanel.GetComponent<CanvasGroup>().blocksRaycasts = false;
 			speedPanel.transform.Find("Image_Bg").GetComponent<Animation>().Play("mask_bg_zoomout_2");
 			actionManager.PlayAnimation(speedPanel.GetComponent<Animation>(), "dialog_fadeout", () =>
@@ -259,7 +259,7 @@ public class MainPanel : MonoBehaviour
 			int speed = j + 1;
 			speedPanel.transform.Find("Button_Play_" + (j + 1)).GetComponent<Button>().onClick.AddListener(() =>
 			{
-				audioManager.PlaySound(0);
+				audioManager.PlaySound((int)AudioEnum.PlaySound.ButtonClick);
 				speedPanel.transform.Find("Image_Bg").GetComponent<Animation>().Play("mask_bg_zoomout_2");
 				userInfo.Room.gameCode = "Rabbit";
 				userInfo.Room.speed = speed;
@@ -284,7 +284,7 @@ public class MainPanel : MonoBehaviour
 
 		UnityAction exitLevelAction = actionManager.Create(() =>
 		{
-			audioManager.PlaySound(0);
+			audioManager.PlaySound((int)AudioEnum.PlaySound.ButtonClick);
 			// The index is copied before use because the code below changes currentLevelIndex.
 			int levelIndex = currentLevelIndex;
             hideLevelAction(levelIndex);
@@ -308,7 +308,7 @@ public class MainPanel : MonoBehaviour
 			// "6".
 			string level = (i + 1).ToString();
 			levelPanels[1].transform.Find("Panel/Button_"+(i+1)).GetComponent<Button>().onClick.AddListener(() => {
-				audioManager.PlaySound(0);
+				audioManager.PlaySound((int)AudioEnum.PlaySound.ButtonClick);
 				userInfo.Room.level = level;
 				hideLevelAction(currentLevelIndex);
 				currentLevelIndex = 2;
@@ -327,7 +327,7 @@ public class MainPanel : MonoBehaviour
 		{
 			string semester = (i + 1).ToString();
 			levelPanels[2].transform.Find("Panel/Button_" + (i + 1)).GetComponent<Button>().onClick.AddListener(() => {
-				audioManager.PlaySound(0);
+				audioManager.PlaySound((int)AudioEnum.PlaySound.ButtonClick);
 				userInfo.Room.semester = semester;
 				hideLevelAction(currentLevelIndex);
 				currentLevelIndex = 3;
@@ -349,7 +349,7 @@ public class MainPanel : MonoBehaviour
 		{
 			string lesson = (i + 1).ToString();
 			levelPanels[3].transform.Find("Panel/Button_" + (i + 1)).GetComponent<Button>().onClick.AddListener(() => {
-				audioManager.PlaySound(0);
+				audioManager.PlaySound((int)AudioEnum.PlaySound.ButtonClick);
 				userInfo.Room.lesson = lesson;
 				hideLevelAction(currentLevelIndex);
 				speedPanel.SetActive(true);
@@ -359,19 +359,19 @@ public class MainPanel : MonoBehaviour
 		}
 
 		homePanel.transform.Find("Button_Menu").GetComponent<Button>().onClick.AddListener(() => {
-			audioManager.PlaySound(0);
+			audioManager.PlaySound((int)AudioEnum.PlaySound.ButtonClick);
 			menuPanel.SetActive(true);
 			actionManager.Push(exitMenuAction);
 		});
 
 		homePanel.transform.Find("Button_Rank").GetComponent<Button>().onClick.AddListener(() => {
-			audioManager.PlaySound(0);
+			audioManager.PlaySound((int)AudioEnum.PlaySound.ButtonClick);
 			SceneManager.LoadScene("Rank", LoadSceneMode.Additive);
 		});
 
 		homePanel.transform.Find("Button_Help").GetComponent<Button>().onClick.AddListener(() =>
 		{
-			audioManager.PlaySound(0);
+			audioManager.PlaySound((int)AudioEnum.PlaySound.ButtonClick);
 			userInfo.Room.isHelp = true;
 			userInfo.Room.gameCode = "Help_Rabbit";
 			userInfo.Room.speed = 2;
@@ -380,7 +380,7 @@ public class MainPanel : MonoBehaviour
 		});
 
 		homePanel.transform.Find("Button_Play").GetComponent<Button>().onClick.AddListener(() => {
-			audioManager.PlaySound(0);
+			audioManager.PlaySound((int)AudioEnum.PlaySound.ButtonClick);
 			if (userInfo.isLevelEnable)
 			{
 				// With more than one group, play starts at the group panel. Otherwise group "0" is
@@ -462,7 +462,7 @@ public class MainPanel : MonoBehaviour
 					groupClone.transform.localScale = Vector3.one;
 					groupClone.transform.Find("Text").GetComponent<Text>().text = item["name"].str;
 					groupClone.GetComponent<Button>().onClick.AddListener(() => {
-						audioManager.PlaySound(0);
+						audioManager.PlaySound((int)AudioEnum.PlaySound.ButtonClick);
 						userInfo.Room.stage = index;
 						hideLevelAction(currentLevelIndex);
 						currentLevelIndex = 1;

@@ -20,7 +20,7 @@ public class RankPanel : MonoBehaviour {
 		// Shared by the back button, the action manager and the error dialog; it stops pending
 		// animations and delayed reveals before unloading the Rank scene.
 		UnityAction exitAction = actionMgr.Create(() => {
-			audioMgr.PlaySound(0);
+			audioMgr.PlaySound((int)AudioEnum.PlaySound.ButtonClick);
 
 			actionMgr.StopAllAnimation();
 			actionMgr.StopAllProcess();
