@@ -272,18 +272,18 @@ public class Avatar2D : Singleton<Avatar2D> {
 			string itemName = avatar[i].str;
 			Transform itemRoot = root.transform.Find("Image_" + (i + 1));
 			if (itemDicts[i].ContainsKey(itemName)) {
-				Avatar2DItem values = itemDicts[i][itemName];
+				Avatar2DItem item = itemDicts[i][itemName];
 				itemRoot.gameObject.SetActive(true);
 				itemRoot.GetComponent<Image>().sprite = avatarItemAtlas.GetSprite(itemName);
 				itemRoot.GetComponent<Image>().SetNativeSize();
 
 				// load master item
-				if (values.linkItem != null && values.linkItem.name != "") {
+				if (item.linkItem != null && item.linkItem.name != "") {
 					// The linked sprite goes to the slot of its own type, e.g. 11 for a body
 					// colour.
-					itemRoot = root.transform.Find("Image_" + values.linkItem.type);
+					itemRoot = root.transform.Find("Image_" + item.linkItem.type);
 					itemRoot.gameObject.SetActive(true);
-					itemRoot.GetComponent<Image>().sprite = avatarItemAtlas.GetSprite(values.linkItem.name);
+					itemRoot.GetComponent<Image>().sprite = avatarItemAtlas.GetSprite(item.linkItem.name);
 					itemRoot.GetComponent<Image>().SetNativeSize();
 				}
 			}

@@ -36,7 +36,7 @@ public class Game_Help_Bee : GameBase
             gameMain.SetMainColor(Color.white);
         }
 
-        UnityAction action = actionManager.Create(() =>
+        UnityAction exitAction = actionManager.Create(() =>
         {
             audioManager.PlaySound(SoundType.Touch);
             if (gameMain)
@@ -46,7 +46,7 @@ public class Game_Help_Bee : GameBase
         });
 
         Button exitButton = transform.Find("Button_Exit").GetComponent<Button>();
-        exitButton.onClick.AddListener(action);
+        exitButton.onClick.AddListener(exitAction);
 
         // Captured by both the click handler and nextHelp, so the click always hides whichever
         // panel was opened last.
@@ -145,11 +145,11 @@ public class Game_Help_Bee : GameBase
 
         // Shows a help panel and stores what the next click should run; each step only schedules
         // the following one, so the panels always appear in order from 0 to 4.
-        UnityAction<int, UnityAction> nextHelp = (index, action2) =>
+        UnityAction<int, UnityAction> nextHelp = (index, action) =>
         {
             nextButton.interactable = true;
             helpPanels[index].SetActive(true);
-            nextAction = action2;
+            nextAction = action;
             lastHelpIndex = index;
         };
         nextHelp(0, () => {

@@ -315,7 +315,7 @@ public class Game_Help_Rabbit : GameBase
 
 		question = charInfo.text;
 
-		actionManager.StopAnimation(rabbitAnims[answerIndex], true, "rabbit_up_2"); ;
+		actionManager.StopAnimation(rabbitAnims[answerIndex], true, "rabbit_up_2");
 
 		UnityAction jumpAction = null;
 

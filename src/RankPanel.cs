@@ -51,7 +51,7 @@ public class RankPanel : MonoBehaviour {
 
 				// Ends as the money of the last row shown: the tenth, or the last when fewer come
 				// back. It stays 0 with no ranks.
-				int xval = 0 ;
+				int lastMoney = 0;
 				if (json.HasField("ranks") && json["ranks"].IsArray) {
 					int i = 0;
 					foreach (JSONObject val in json["ranks"].list) {
@@ -64,7 +64,7 @@ public class RankPanel : MonoBehaviour {
 						actionMgr.StartDelayProcess((i + 2) * 0.15f, () => {
 							rankObj.gameObject.SetActive(true);
 						});
-						xval = (int)val["money"].n;
+						lastMoney = (int)val["money"].n;
 						if(i == 10) {
 							break;
 						}
@@ -80,8 +80,8 @@ public class RankPanel : MonoBehaviour {
 				}
 
 				// Example: tenth place 5,000 and player money 3,200 shows a gap of 1,800.
-				if(xval > userInfo.money) {
-					transform.Find("Panel/Text_Mine").GetComponent<Text>().text = "還差" + (xval - userInfo.money) + "進前十名\n請繼續努力喔";
+				if(lastMoney > userInfo.money) {
+					transform.Find("Panel/Text_Mine").GetComponent<Text>().text = "還差" + (lastMoney - userInfo.money) + "進前十名\n請繼續努力喔";
 				} else {
 					transform.Find("Panel/Text_Mine").GetComponent<Text>().text = "真厲害~ 你是大富翁~";
 				}
