@@ -61,7 +61,7 @@ public class GameTests {
 	}
 
 	[Fact]
-	public void J5_a_Rabbit_round_scores_taps_shows_the_result_reports_and_exits_home() {
+	public void A_Rabbit_round_scores_taps_shows_the_result_reports_and_exits_home() {
 		Harness.Fresh();
 		StartRabbit(3);
 		Assert.Equal("部首入門\n1上 L1", Harness.Text("Canvas_Game/Panel/levelText/levelText"));
@@ -89,7 +89,7 @@ public class GameTests {
 	}
 
 	[Fact]
-	public void J6_J9_the_Bee_challenge_counts_down_scores_pays_the_bonus_and_leads_to_the_next_Rabbit() {
+	public void The_Bee_challenge_counts_down_scores_pays_the_bonus_and_leads_to_the_next_Rabbit() {
 		Harness.Fresh();
 		StartRabbit(3);
 		PlayRabbitRound();
@@ -130,7 +130,7 @@ public class GameTests {
 	}
 
 	[Fact]
-	public void J7_the_tutorials_step_through_their_panels_and_the_help_round_leaves_the_balance() {
+	public void The_tutorials_step_through_their_panels_and_the_help_round_leaves_the_balance() {
 		Harness.Fresh();
 		Harness.StartHome();
 		Harness.Click("Canvas/Panel_Home/Button_Help");

@@ -10,7 +10,7 @@ public class HomeTests {
 	}
 
 	[Fact]
-	public void J2_menu_news_about_link_music_and_logout() {
+	public void Menu_news_about_link_music_and_logout() {
 		Harness.Fresh();
 		Harness.StartHome();
 		Harness.Click("Canvas/Panel_Home/Button_Menu");
@@ -46,7 +46,7 @@ public class HomeTests {
 	}
 
 	[Fact]
-	public void J3_the_home_back_button_and_the_back_key_ask_and_OK_quits() {
+	public void The_home_back_button_and_the_back_key_ask_and_OK_quits() {
 		Harness.Fresh();
 		Harness.StartHome();
 		Harness.Click("Canvas/Panel_Home/Button_Back");
@@ -59,7 +59,7 @@ public class HomeTests {
 	}
 
 	[Fact]
-	public void J4_J10_the_chooser_enables_what_the_question_tree_holds_and_back_walks_back() {
+	public void The_chooser_enables_what_the_question_tree_holds_and_back_walks_back() {
 		Harness.Fresh();
 		Harness.StartHome();
 		Harness.Click("Canvas/Panel_Home/Button_Play");
@@ -92,7 +92,7 @@ public class HomeTests {
 	}
 
 	[Fact]
-	public void J8_rank_shows_the_order_and_the_praise_and_closes_back_to_home() {
+	public void Rank_shows_the_order_and_the_praise_and_closes_back_to_home() {
 		Harness.Fresh("token-bob", "bob");
 		Harness.Server.Data["accounts"][0]["money"] = 9000;
 		Harness.StartHome();

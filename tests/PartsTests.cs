@@ -15,7 +15,7 @@ public class PartsTests {
 	}
 
 	[Fact]
-	public void J11_services_dispatch_the_relayed_messages_to_their_handlers() {
+	public void Services_dispatch_the_relayed_messages_to_their_handlers() {
 		Harness.Fresh();
 		// Main stays empty here: no start-up sync runs behind the test.
 		UnityEngine.SceneManagement.SceneManager.sceneTable["Main"] = () => { };
@@ -117,7 +117,7 @@ public class PartsTests {
 	}
 
 	[Fact]
-	public void J12_a_tile_dropped_on_a_box_sits_there_else_goes_home_and_a_disabled_drag_cancels() {
+	public void A_tile_dropped_on_a_box_sits_there_else_goes_home_and_a_disabled_drag_cancels() {
 		Harness.Fresh();
 		Box box = new GameObject("Box").AddComponent<Box>();
 		box.transform.position = new Vector3(200, 100);
@@ -149,7 +149,7 @@ public class PartsTests {
 	}
 
 	[Fact]
-	public void J13_a_collider_image_hits_only_inside_its_collider() {
+	public void A_collider_image_hits_only_inside_its_collider() {
 		Harness.Fresh();
 		GameObject go = new GameObject("Shape");
 		go.transform.position = new Vector3(50, 50);
@@ -160,7 +160,7 @@ public class PartsTests {
 	}
 
 	[Fact]
-	public void J14_avatar_load_writes_the_default_suit_shows_linked_sprites_and_hides_unknown_names() {
+	public void Avatar_load_writes_the_default_suit_shows_linked_sprites_and_hides_unknown_names() {
 		Harness.Fresh();
 		Avatar2D avatar = Avatar2D.Instance;
 		avatar.Init();
@@ -180,7 +180,7 @@ public class PartsTests {
 	}
 
 	[Fact]
-	public void J15_the_notifier_shows_its_queue_drains_it_on_Close_and_ignores_later_messages() {
+	public void The_notifier_shows_its_queue_drains_it_on_Close_and_ignores_later_messages() {
 		System.IO.TextWriter console = Console.Out;
 		System.IO.StringWriter shown = new System.IO.StringWriter();
 		Console.SetOut(shown);

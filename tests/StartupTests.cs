@@ -8,7 +8,7 @@ using Xunit;
 
 public class StartupTests {
 	[Fact]
-	public void J1_first_start_downloads_enters_and_greets_and_a_second_start_downloads_nothing() {
+	public void First_start_downloads_enters_and_greets_and_a_second_start_downloads_nothing() {
 		Harness.Fresh();
 		SceneManager.LoadScene("Main");
 		Harness.Until(() => Harness.Find("LoadingPanel/Text") != null && Harness.Text("LoadingPanel/Text").StartsWith("下載資料中(sound)..."));
