@@ -236,7 +236,7 @@ public class Game_Bee : GameBase
             var pos = answerAnims[index].transform.position;
             // answerCount is still the number of earlier correct picks here, so each found word
             // fills the next honey slot in order; it is incremented only further down.
-            var pos2 = honeyAnims[answerCount].transform.position;
+            var honeyPos = honeyAnims[answerCount].transform.position;
             var honeyAnim = honeyAnims[answerCount];
             Text honeyText = honeyAnim.transform.Find("Text").GetComponent<Text>();
             honeyText.text = info.word;
@@ -252,7 +252,7 @@ public class Game_Bee : GameBase
                 // Scaled by the object's world scale so the finish distance stays the same on
                 // screen at any canvas scale.
                 tween.completeDistance = 30 * transform.lossyScale.x;
-                tween.Play(4, pos, pos2, () =>
+                tween.Play(4, pos, honeyPos, () =>
                 {
                     actionManager.PlayAnimation(answerAnims[index], "answer_fadeout");
                     honeyAnim.gameObject.SetActive(true);
@@ -262,10 +262,10 @@ public class Game_Bee : GameBase
 
             if (gameMain.brokenDict.ContainsKey(info.word))
             {
-                Text text0 = Instantiate(honeyText.gameObject).GetComponent<Text>();
-                text0.transform.SetParent(honeyText.transform.parent);
-                text0.transform.localScale = Vector3.one;
-                text0.transform.position = honeyText.transform.position;
+                Text brokenText = Instantiate(honeyText.gameObject).GetComponent<Text>();
+                brokenText.transform.SetParent(honeyText.transform.parent);
+                brokenText.transform.localScale = Vector3.one;
+                brokenText.transform.position = honeyText.transform.position;
                 // Characters listed in brokenDict are drawn with their own fonts, so the word is
                 // split into two text objects; only the first two characters are written, and an
                 // empty or unknown font key falls back to fonts[0].
@@ -279,8 +279,8 @@ public class Game_Bee : GameBase
                     }
                     else
                     {
-                        text0.text = "   " + info.word[1];
-                        text0.font = fontKeyList[i] == "" || !gameMain.fontDict.ContainsKey(fontKeyList[i]) ? gameMain.fonts[0] : gameMain.fontDict[fontKeyList[i]];
+                        brokenText.text = "   " + info.word[1];
+                        brokenText.font = fontKeyList[i] == "" || !gameMain.fontDict.ContainsKey(fontKeyList[i]) ? gameMain.fonts[0] : gameMain.fontDict[fontKeyList[i]];
                     }
                 }
             }
